@@ -31,7 +31,7 @@ namespace eu.nets.AgnesHost {
 
         private string _logFilePrefix = "";
 
-        private string _directoryDelimiter = "\\";
+        private string _directoryDelimiter = Path.DirectorySeparatorChar.ToString();
 
         private object _lockThis = new object();
 

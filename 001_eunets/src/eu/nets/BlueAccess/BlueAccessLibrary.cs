@@ -188,7 +188,7 @@ namespace eu.nets.BlueAccess  {
 
 		private void OnProtocolTimer(Object source, ElapsedEventArgs e) {
 			Console.WriteLine("ERROR: Protocol timer expired, message is using too long time, going back to idle");
-			new BlueEvent(BlueEvent.EventType.EV_ERROR, "Protocol timeout towards BA dongle");
+			evHandler(new BlueEvent(BlueEvent.EventType.EV_ERROR, "Protocol timeout towards BA dongle"));
 			SetProtocolState(ProtocolState.PROTOCOL_STATE_IDLE);
 		}
 

@@ -60,7 +60,7 @@ namespace eu.nets.BlueAccess {
 			case 101:
 				if (payload == null) { //incoming data is expected
 					Console.WriteLine("WARNING: incoming data is missing for command: " + command + " Event not handled");
-					new BlueEvent(BlueEvent.EventType.EV_ERROR, "WARNING: incoming data is missing for command: " + command + " Event not handled");
+					ev = new BlueEvent(BlueEvent.EventType.EV_ERROR, "WARNING: incoming data is missing for command: " + command + " Event not handled");
 				} else {
 					ev = new BlueEvent(BlueEvent.EventType.EV_DATA, payload.ToArray());
 				}
