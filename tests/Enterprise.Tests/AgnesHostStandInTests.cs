@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Concurrent;
+using System.Text;
+using System.Threading;
+using eu.nets.AgnesHost;
+using eu.nets.BlueAccess;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class AgnesHostStandInTests : IClassFixture<AgnesStandIns>
+    {
+        readonly BlockingCollection<EventArgs> events = new BlockingCollection<EventArgs>();
+
+        AgnesHost NewHost()
+        {
+            var host = new AgnesHost();
+            host.InitSuccess += (s, e) => events.Add(e);
+            host.InitFailure += (s, e) => events.Add(e);
+            host.PaymentSuccess += (s, e) => events.Add(e);
+            host.PaymentFailure += (s, e) => events.Add(e);
+            host.BlueEventHandler += (s, e) => events.Add(e);
+            return host;
+        }
+
+        T Next<T>() where T : EventArgs
+        {
+            while (events.TryTake(out var e, 10000))
+                if (e is T wanted)
+                {
+                    Thread.Sleep(100); // AgnesHost clears IsBusy after the handler returns
+                    return wanted;
+                }
+            throw new TimeoutException("no " + typeof(T).Name);
+        }
+
+        BlueEvent NextBlueEvent(BlueEvent.EventType type)
+        {
+            BlueEvent ev;
+            do
+                ev = Next<BlueEventArgs>().blueEvent;
+            while (ev.eventType != type);
+            return ev;
+        }
+
+        AgnesHost InitializedHost()
+        {
+            var host = NewHost();
+            Assert.True(host.InitAgnes("Agnes.ini"));
+            Assert.True(host.InitBA());
+            Assert.True(new MerchantInformation().Parse(Next<InitSuccessEventArgs>().json_reply));
+            Assert.True(host.IsInitialized());
+            return host;
+        }
+
+        [Fact]
+        public void InitBaWithTheIniMerchantAndAgainAfterClose()
+        {
+            var host = InitializedHost();
+            host.Close();
+            Assert.False(host.IsInitialized());
+
+            Assert.True(host.InitBA());
+            Next<InitSuccessEventArgs>();
+            host.blueaccess.GetVersion();
+            Assert.Equal("BlueAccess stand-in 1.0", Encoding.ASCII.GetString(NextBlueEvent(BlueEvent.EventType.EV_VERSION).data));
+            host.Close();
+        }
+
+        [Fact]
+        public void InitBaWithAWrongTokenGivesInitFailure401()
+        {
+            var host = NewHost();
+            host.InitAgnes("M1001", "wrong", "http://127.0.0.1:8089/merchant", "/tmp/blueaccess-pos", "http://127.0.0.1:8089/payment");
+            Assert.True(host.InitBA());
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, Next<InitFailureEventArgs>().HttpStatus);
+            Assert.False(host.IsInitialized());
+            host.blueaccess.Close();
+        }
+
+        [Fact]
+        public void DongleFramesComeBackAsBlueEvents()
+        {
+            var host = InitializedHost();
+            host.blueaccess.SetState(BlueAccessLibrary.State.STATE_READY);
+            NextBlueEvent(BlueEvent.EventType.EV_START_SESSION_REQUEST);
+            host.blueaccess.SendData(Encoding.UTF8.GetBytes("hi"));
+            NextBlueEvent(BlueEvent.EventType.EV_WRITE_COMPLETE);
+            Assert.Equal("hi", Encoding.UTF8.GetString(NextBlueEvent(BlueEvent.EventType.EV_DATA).data));
+
+            string longText = "{\"token\":\"" + new string('x', 70) + "\"}"; // arrives in 20-byte packets
+            host.blueaccess.SendData(Encoding.UTF8.GetBytes(longText));
+            Assert.Equal(longText, Encoding.UTF8.GetString(NextBlueEvent(BlueEvent.EventType.EV_DATA).data));
+            host.blueaccess.SendCancel();
+            NextBlueEvent(BlueEvent.EventType.EV_CANCELLED);
+            host.Close();
+        }
+
+        [Fact]
+        public void PaymentNeedsInitAndAPositiveWholeAmount()
+        {
+            var request = new PaymentRequest { TransactionID = "1", Amount = "250", CurrencyCode = "NOK", OrderNumber = "A-1", WalletProviderId = "w" };
+            var host = NewHost();
+            host.InitAgnes("Agnes.ini");
+            Assert.False(host.InvokePaymentAsync(request));
+
+            host = InitializedHost();
+            Assert.True(host.InvokePaymentAsync(request));
+            var receipt = Newtonsoft.Json.Linq.JObject.Parse(Next<PaymentSuccessEventArgs>().json_reply);
+            Assert.Equal(("250", "A-1", true), ((string)receipt["amount"], (string)receipt["orderNumber"], (bool)receipt["approved"]));
+
+            request.Amount = "12.50";
+            Assert.True(host.InvokePaymentAsync(request));
+            Assert.Equal(System.Net.HttpStatusCode.BadRequest, Next<PaymentFailureEventArgs>().HttpStatus);
+            host.Close();
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Enterprise.Tests
+{
+    // Starts the stand-ins from the test output folder, as the README starts them, and stops them after.
+    public class StandIns : IDisposable
+    {
+        readonly List<Process> processes = new List<Process>();
+
+        public Process Start(string file, string arguments, string readyLine)
+        {
+            var process = Process.Start(new ProcessStartInfo(file, arguments)
+            {
+                RedirectStandardOutput = readyLine != null,
+                RedirectStandardInput = true
+            });
+            processes.Add(process);
+            if (readyLine != null)
+            {
+                string line = process.StandardOutput.ReadLine();
+                Assert.True(line != null && line.Contains(readyLine), file + " " + arguments + " did not start: " + line);
+                process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+            }
+            return process;
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in processes)
+            {
+                if (!process.HasExited)
+                    process.Kill(true);
+                process.WaitForExit();
+            }
+        }
+    }
+
+    public class AgnesStandIns : StandIns
+    {
+        public AgnesStandIns()
+        {
+            Start("socat", "pty,raw,echo=0,link=/tmp/blueaccess-pos pty,raw,echo=0,link=/tmp/blueaccess-dongle", null);
+            Assert.True(SpinWait.SpinUntil(() => File.Exists("/tmp/blueaccess-dongle"), 5000), "socat made no pty");
+            Start("dotnet", "BlueAccessDongle.dll /tmp/blueaccess-dongle", "dongle stand-in");
+            Start("dotnet", "AgnesBackend.dll 8089", "backend stand-in");
+        }
+    }
+}
