@@ -1,0 +1,133 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace NetsClientSocket
+{
+    /// <summary>
+    /// TCP client towards the Baxi agent service. It connects in the background, sends and receives
+    /// lines, and connects again when the link drops while AutoReconnect is on.
+    /// </summary>
+    public class AsyncClientSocket
+    {
+        public enum ConnectionStatus
+        {
+            Connecting,
+            Connected,
+            Disconnected,
+            ConnectFailed
+        }
+
+        public delegate void LineReceivedHandler(AsyncClientSocket sender, string line);
+        public delegate void StatusChangedHandler(AsyncClientSocket sender, ConnectionStatus status);
+        public event LineReceivedHandler OnLineReceived;
+        public event StatusChangedHandler OnStatusChanged;
+
+        public bool AutoReconnect { get; set; }
+        public ConnectionStatus ConnectionState { get; private set; }
+
+        private readonly IPAddress address;
+        private readonly int port;
+        private readonly object sync = new object();
+        private StreamWriter writer;
+        private bool running;
+
+        public AsyncClientSocket(IPAddress address, int port, bool autoReconnect)
+        {
+            this.address = address;
+            this.port = port;
+            AutoReconnect = autoReconnect;
+            ConnectionState = ConnectionStatus.Disconnected;
+        }
+
+        public void Connect()
+        {
+            lock (sync)
+            {
+                if (running)
+                    return;
+                running = true;
+            }
+            new Thread(Run) { IsBackground = true }.Start();
+        }
+
+        public bool Send(string line)
+        {
+            lock (sync)
+            {
+                if (ConnectionState != ConnectionStatus.Connected)
+                    return false;
+                try
+                {
+                    writer.Write(line + "\n");
+                    writer.Flush();
+                    return true;
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
+            }
+        }
+
+        private void Run()
+        {
+            bool wasConnected = false;
+            while (true)
+            {
+                SetState(ConnectionStatus.Connecting);
+                using (TcpClient client = new TcpClient())
+                {
+                    try
+                    {
+                        client.Connect(address, port);
+                        wasConnected = true;
+                    }
+                    catch (SocketException)
+                    {
+                        SetState(ConnectionStatus.ConnectFailed);
+                    }
+                    if (client.Connected)
+                    {
+                        lock (sync)
+                            writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false));
+                        SetState(ConnectionStatus.Connected);
+                        ReadLines(new StreamReader(client.GetStream(), Encoding.UTF8));
+                        SetState(ConnectionStatus.Disconnected);
+                    }
+                }
+                lock (sync)
+                {
+                    if (!wasConnected || !AutoReconnect)
+                    {
+                        running = false;
+                        return;
+                    }
+                }
+                Thread.Sleep(1000);
+            }
+        }
+
+        private void ReadLines(StreamReader reader)
+        {
+            try
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                    OnLineReceived?.Invoke(this, line);
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        private void SetState(ConnectionStatus status)
+        {
+            lock (sync)
+                ConnectionState = status;
+            OnStatusChanged?.Invoke(this, status);
+        }
+    }
+}
