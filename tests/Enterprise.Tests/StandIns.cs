@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,6 +15,7 @@ namespace Enterprise.Tests
     public class StandIns : IDisposable
     {
         readonly List<Process> processes = new List<Process>();
+        public readonly StringBuilder Output = new StringBuilder();
 
         public Process Start(string file, string arguments, string readyLine)
         {
@@ -26,7 +29,13 @@ namespace Enterprise.Tests
             {
                 string line = process.StandardOutput.ReadLine();
                 Assert.True(line != null && line.Contains(readyLine), file + " " + arguments + " did not start: " + line);
-                process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+                Task.Run(() =>
+                {
+                    string more;
+                    while ((more = process.StandardOutput.ReadLine()) != null)
+                        lock (Output)
+                            Output.AppendLine(more);
+                });
             }
             return process;
         }
@@ -50,6 +59,24 @@ namespace Enterprise.Tests
             Assert.True(SpinWait.SpinUntil(() => File.Exists("/tmp/blueaccess-dongle"), 5000), "socat made no pty");
             Start("dotnet", "BlueAccessDongle.dll /tmp/blueaccess-dongle", "dongle stand-in");
             Start("dotnet", "AgnesBackend.dll 8089", "backend stand-in");
+        }
+    }
+}
+
+namespace Enterprise.Tests
+{
+    public class AgentStandIn : StandIns
+    {
+        public Process Agent;
+
+        public AgentStandIn()
+        {
+            Restart();
+        }
+
+        public void Restart()
+        {
+            Agent = Start("dotnet", "BaxiAgent.dll 6000", "agent stand-in");
         }
     }
 }
