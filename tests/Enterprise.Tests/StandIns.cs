@@ -55,6 +55,8 @@ namespace Enterprise.Tests
     {
         public AgnesStandIns()
         {
+            File.Delete("/tmp/blueaccess-pos"); // links a killed socat left behind
+            File.Delete("/tmp/blueaccess-dongle");
             Start("socat", "pty,raw,echo=0,link=/tmp/blueaccess-pos pty,raw,echo=0,link=/tmp/blueaccess-dongle", null);
             Assert.True(SpinWait.SpinUntil(() => File.Exists("/tmp/blueaccess-dongle"), 5000), "socat made no pty");
             Start("dotnet", "BlueAccessDongle.dll /tmp/blueaccess-dongle", "dongle stand-in");
