@@ -68,7 +68,7 @@ namespace Enterprise.Tests
             File.SetLastWriteTime(old, DateTime.Now.AddDays(-31));
             Open(ctrl);
 
-            Assert.Contains("\"PrinterWidth\":42", agent.Output.ToString());
+            Assert.True(agent.Printed("\"PrinterWidth\":42"));
             Assert.Contains("BaxiProperty.PrinterWidth           = 42", Log());
             Assert.Equal(("80000001", "Terminal1"), (ctrl.TerminalID, ctrl.ClientID));
             Assert.True(ctrl.GetTLDTag(Encoding.ASCII.GetBytes("1005"), ctrl.TerminalDeviceData_TLD, out byte[] version));

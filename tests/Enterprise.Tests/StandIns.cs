@@ -15,7 +15,13 @@ namespace Enterprise.Tests
     public class StandIns : IDisposable
     {
         readonly List<Process> processes = new List<Process>();
-        public readonly StringBuilder Output = new StringBuilder();
+        readonly StringBuilder output = new StringBuilder();
+
+        // whether a stand-in printed the text, within 5 s
+        public bool Printed(string text)
+        {
+            return SpinWait.SpinUntil(() => { lock (output) return output.ToString().Contains(text); }, 5000);
+        }
 
         public Process Start(string file, string arguments, string readyLine)
         {
@@ -33,8 +39,8 @@ namespace Enterprise.Tests
                 {
                     string more;
                     while ((more = process.StandardOutput.ReadLine()) != null)
-                        lock (Output)
-                            Output.AppendLine(more);
+                        lock (output)
+                            output.AppendLine(more);
                 });
             }
             return process;

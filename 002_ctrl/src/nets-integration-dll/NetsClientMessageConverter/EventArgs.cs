@@ -45,10 +45,8 @@ namespace NetsClientMessageConverter
         public string TrackData { get; set; }
     }
 
-    public class BiBAdministrationArgs
+    public class BiBAdministrationArgs : AdministrationArgs
     {
-        public string OperID { get; set; }
-        public int AdmCode { get; set; }
     }
 
     public class BiBTransactionArgs
