@@ -93,6 +93,8 @@ namespace Enterprise.Tests
             Assert.Equal(longText, Encoding.UTF8.GetString(NextBlueEvent(BlueEvent.EventType.EV_DATA).data));
             host.blueaccess.SendCancel();
             NextBlueEvent(BlueEvent.EventType.EV_CANCELLED);
+            host.blueaccess.SetColor(new BlueAccessLibrary.Color(0, 0, 50), BlueAccessLibrary.ColorEffect.EFFECT_PULSE, 2000);
+            NextBlueEvent(BlueEvent.EventType.EV_CONTINUE);
             host.Close();
         }
 
