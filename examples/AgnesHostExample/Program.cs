@@ -1,5 +1,4 @@
-// What a POS does with AgnesHost: init, the dongle's ready state and data, a payment.
-// Usage: dotnet run -- AMOUNT ORDERNUMBER   (the backend and the dongle stand-ins running, see README)
+// What a POS does with AgnesHost. Usage: dotnet run -- AMOUNT ORDERNUMBER (stand-ins running, see README)
 using System;
 using System.Text;
 using System.Threading;
@@ -13,18 +12,17 @@ host.InitAgnes("Agnes.ini");
 host.InitSuccess += (s, e) => {
 	var info = new MerchantInformation();
 	Console.WriteLine("InitSuccess, merchant parsed: " + info.Parse(e.json_reply));
-	Console.WriteLine("  " + info.Name + " / " + info.Chain + " / " + info.ParentCompany + " / GLN " + info.Gln + " / logo " + info.Logo);
-	Console.WriteLine("  issuers: " + info.Issuers.ToString(Newtonsoft.Json.Formatting.None));
+	Console.WriteLine("  " + info.Name + " / " + info.Chain + " / " + info.ParentCompany + " / GLN " + info.Gln);
 	done.Set();
 };
-host.InitFailure += (s, e) => { Console.WriteLine("InitFailure: " + (int)e.HttpStatus + " " + e.errormessage); done.Set(); };
+host.InitFailure += (s, e) => { Console.WriteLine("InitFailure: " + (int)e.HttpStatus); done.Set(); };
 host.PaymentSuccess += (s, e) => { Console.WriteLine("PaymentSuccess: " + e.json_reply); done.Set(); };
 host.PaymentFailure += (s, e) => { Console.WriteLine("PaymentFailure: " + (int)e.HttpStatus); done.Set(); };
 host.BlueEventHandler += (s, e) => {
-	Console.WriteLine("BlueEvent " + e.blueEvent.eventType + " " + e.blueEvent.errorstring
-		+ (e.blueEvent.data == null ? "" : Encoding.UTF8.GetString(e.blueEvent.data)));
+	string data = e.blueEvent.data == null ? "" : Encoding.UTF8.GetString(e.blueEvent.data);
+	Console.WriteLine("BlueEvent " + e.blueEvent.eventType + " " + e.blueEvent.errorstring + data);
 	if (e.blueEvent.eventType == BlueEvent.EventType.EV_DATA) {
-		phoneData = Encoding.UTF8.GetString(e.blueEvent.data);
+		phoneData = data;
 		done.Set();
 	}
 };
@@ -36,10 +34,8 @@ if (!host.InitBA() || !done.WaitOne(10000) || !host.IsInitialized()) {
 host.blueaccess.SetState(BlueAccessLibrary.State.STATE_READY);
 host.blueaccess.SendData(Encoding.UTF8.GetBytes("{\"Amount\":\"" + args[0] + "\",\"OrderNumber\":\"" + args[1] + "\"}"));
 done.WaitOne(10000);
-var request = new PaymentRequest {
-	TransactionID = "1", Amount = args[0], CurrencyCode = "NOK", OrderNumber = args[1],
-	WalletProviderId = "wallet", cryptogramKeyIndex = "1", cryptogramData = phoneData
-};
+var request = new PaymentRequest { TransactionID = "1", Amount = args[0], CurrencyCode = "NOK", OrderNumber = args[1],
+	WalletProviderId = "wallet", cryptogramKeyIndex = "1", cryptogramData = phoneData };
 Console.WriteLine("InvokePaymentAsync: " + host.InvokePaymentAsync(request));
 done.WaitOne(10000);
 host.Close();

@@ -1,5 +1,4 @@
-// What a POS does with BaxiCtrl: open, a transaction, an administration, a JSON request, close.
-// Usage: dotnet run -- TYPE AMOUNT   (the agent stand-in running, see README; TYPE 48 is a purchase)
+// What a POS does with BaxiCtrl. Usage: dotnet run -- TYPE AMOUNT (agent stand-in running, see README; 48 is a purchase)
 using System;
 using System.Text;
 using System.Threading;
@@ -7,16 +6,12 @@ using FENSAREX.BAXI;
 using NetsClientMessageConverter;
 
 var baxi = new BaxiCtrl();
-var ready = new ManualResetEvent(false);
 var done = new AutoResetEvent(false);
-baxi.OnTerminalReady += (s, e) => { Console.WriteLine("OnTerminalReady"); ready.Set(); };
+baxi.OnTerminalReady += (s, e) => { Console.WriteLine("OnTerminalReady"); done.Set(); };
 baxi.OnDisplayText += (s, e) => Console.WriteLine("OnDisplayText: " + e.DisplayText);
 baxi.OnPrintText += (s, e) => Console.WriteLine("OnPrintText:\n" + e.PrintText);
-baxi.OnLocalMode += (s, e) => {
-    Console.WriteLine("OnLocalMode: result " + e.Result + " " + e.ResultData + ", total " + e.TotalAmount + ", PAN " + e.TruncatedPan);
-    done.Set();
-};
-baxi.OnLastFinancialResult += (s, e) => Console.WriteLine("OnLastFinancialResult: result " + e.Result + " " + e.ResultData + ", total " + e.TotalAmount);
+baxi.OnLocalMode += (s, e) => { Console.WriteLine("OnLocalMode: " + e.ResultData + " " + e.TotalAmount); done.Set(); };
+baxi.OnLastFinancialResult += (s, e) => Console.WriteLine("OnLastFinancialResult: " + e.ResultData + " " + e.TotalAmount);
 baxi.OnError += (s, e) => { Console.WriteLine("OnError: " + e.ErrorCode + " " + e.ErrorString); done.Set(); };
 baxi.OnTLDReceived += (s, e) => Console.WriteLine("OnTLDReceived: " + e.TldType);
 baxi.OnJsonReceived += (s, e) => { Console.WriteLine("OnJsonReceived: " + e.JsonString); done.Set(); };
@@ -24,13 +19,10 @@ baxi.OnStdRsp += (s, e) => Console.WriteLine("OnStdRsp: " + e.Response);
 baxi.OnBarcodeReader += (s, e) => Console.WriteLine("OnBarcodeReader: " + e.BarcodeText);
 baxi.OnActivateBTCompanion += (s, e) => Console.WriteLine("OnActivateBTCompanion: " + e.Address);
 
-if (baxi.Open() == 0 || !ready.WaitOne(5000))
-{
-    Console.WriteLine("Open failed: " + baxi.MethodRejectInfo);
+if (baxi.Open() == 0 || !done.WaitOne(5000))
     return 1;
-}
-if (baxi.GetTLDTag(Encoding.ASCII.GetBytes("1005"), baxi.TerminalDeviceData_TLD, out byte[] swVersion))
-    Console.WriteLine("Terminal software (TLD tag 1005): " + Encoding.ASCII.GetString(swVersion));
+baxi.GetTLDTag(Encoding.ASCII.GetBytes("1005"), baxi.TerminalDeviceData_TLD, out byte[] swVersion);
+Console.WriteLine("Terminal software (TLD tag 1005): " + Encoding.ASCII.GetString(swVersion ?? new byte[0]));
 baxi.TransferAmount(new TransferAmountArgs { OperID = "0000", Type1 = int.Parse(args[0]), Amount1 = int.Parse(args[1]) });
 done.WaitOne(5000);
 baxi.Administration(new AdministrationArgs { OperID = "0000", AdmCode = 12592 });

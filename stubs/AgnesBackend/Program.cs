@@ -1,9 +1,6 @@
-// Stand-in for AgnesHost's merchant/payment backend: an HttpListener on 127.0.0.1:PORT whose
-// merchants come from merchants.json beside it.
-// POST /merchant {MerchantID, Token}: 200 with the merchant's information, 401 for an unknown id or a wrong token.
-// POST /payment (PaymentRequest.ToJSON()): 401 likewise, 400 unless DataToSign.Amount is a positive
-// whole number, else 200 with a receipt computed from the request.
-// Usage: dotnet run -- [PORT]   (default 8089)
+// Stand-in for AgnesHost's merchant/payment backend, merchants from merchants.json. Usage: dotnet run -- [PORT]
+// /merchant: 200 with the merchant, 401 for a wrong id or token; /payment: 401 likewise, 400 unless
+// DataToSign.Amount is a positive whole number, else 200 with a receipt computed from the request.
 using System;
 using System.IO;
 using System.Linq;
@@ -20,30 +17,24 @@ Console.WriteLine("Agnes backend stand-in on " + listener.Prefixes.First());
 while (true) {
 	var context = listener.GetContext();
 	var body = JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
-	var merchant = merchants.Children<JObject>().FirstOrDefault(m =>
-		(string)m["id"] == (string)body.GetValue("MerchantID", StringComparison.OrdinalIgnoreCase)
-		&& (string)m["token"] == (string)body["Token"]);
+	string id = (string)body.GetValue("MerchantID", StringComparison.OrdinalIgnoreCase), path = context.Request.Url.AbsolutePath;
+	var merchant = merchants.Children<JObject>().FirstOrDefault(m => (string)m["id"] == id && (string)m["token"] == (string)body["Token"]);
 	JObject reply = null;
 	int status = 401;
-	if (merchant != null && context.Request.Url.AbsolutePath == "/merchant") {
+	if (merchant != null && path == "/merchant") {
 		reply = (JObject)merchant.DeepClone();
 		reply.Remove("id");
 		reply.Remove("token");
 		status = 200;
-	} else if (merchant != null && context.Request.Url.AbsolutePath == "/payment") {
+	} else if (merchant != null && path == "/payment") {
 		var data = (JObject)body["DataToSign"];
 		status = long.TryParse((string)data["Amount"], System.Globalization.NumberStyles.None, null, out long amount) && amount > 0 ? 200 : 400;
-		reply = new JObject {
-			["approved"] = status == 200,
-			["amount"] = data["Amount"],
-			["currency"] = data["Currency"],
-			["orderNumber"] = data["OrderNumber"],
-			["id"] = status == 200 ? Guid.NewGuid().ToString() : null
-		};
+		reply = new JObject { ["approved"] = status == 200, ["amount"] = data["Amount"], ["currency"] = data["Currency"],
+			["orderNumber"] = data["OrderNumber"], ["id"] = status == 200 ? Guid.NewGuid().ToString() : null };
 	} else if (merchant != null) {
 		status = 404;
 	}
-	Console.WriteLine(context.Request.Url.AbsolutePath + " " + (string)body.GetValue("MerchantID", StringComparison.OrdinalIgnoreCase) + " -> " + status);
+	Console.WriteLine(path + " " + id + " -> " + status);
 	byte[] bytes = Encoding.UTF8.GetBytes(reply == null ? "" : reply.ToString());
 	context.Response.StatusCode = status;
 	context.Response.ContentType = "application/json";

@@ -1,8 +1,6 @@
-// Stand-in for the BlueAccess Bluetooth dongle. It opens its end of a socat pty pair
-// (socat pty,raw,echo=0,link=/tmp/blueaccess-pos pty,raw,echo=0,link=/tmp/blueaccess-dongle)
-// and answers the frames of BlueAccessLibrary, [op][length hi][length lo][payload], as the dongle does.
-// The data of SendData comes back as the phone's answer, in Bluetooth packets of 20 bytes.
-// Usage: dotnet run -- [PTY]   (run it with LD_PRELOAD=libptymodem.so, see ptymodem.c)
+// Stand-in for the BlueAccess Bluetooth dongle, on its end of a socat pty pair: answers BlueAccessLibrary's
+// frames, [op][length hi][length lo][payload]. SendData's data comes back as the phone's answer, in
+// Bluetooth packets of 20 bytes. Usage: dotnet run -- [PTY]
 using System;
 using System.IO.Ports;
 using System.Text;

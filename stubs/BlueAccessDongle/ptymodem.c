@@ -1,7 +1,5 @@
-/* Stand-in for the modem lines of a real serial port, which a socat pty has not: preloaded
- * (LD_PRELOAD) into the process that opens the pty, it lets TIOCMGET, TIOCMSET, TIOCMBIS and
- * TIOCMBIC succeed where the pty answers ENOTTY, TIOCMGET reporting DSR, CTS and CD.
- * Build: gcc -shared -fPIC -o libptymodem.so ptymodem.c -ldl */
+/* Stand-in for a serial port's modem lines, which a socat pty lacks (LD_PRELOAD): TIOCMGET/SET/BIS/BIC
+ * succeed where the pty says ENOTTY, TIOCMGET reporting DSR, CTS and CD. gcc -shared -fPIC ... -ldl */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>

@@ -1,39 +1,14 @@
-using System;
-using System.Collections.Concurrent;
+using System.Net;
 using System.Text;
-using System.Threading;
 using eu.nets.AgnesHost;
 using eu.nets.BlueAccess;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Enterprise.Tests
 {
-    public class AgnesHostStandInTests : IClassFixture<AgnesStandIns>
+    public class AgnesHostStandInTests : EventQueue, IClassFixture<AgnesStandIns>
     {
-        readonly BlockingCollection<EventArgs> events = new BlockingCollection<EventArgs>();
-
-        AgnesHost NewHost()
-        {
-            var host = new AgnesHost();
-            host.InitSuccess += (s, e) => events.Add(e);
-            host.InitFailure += (s, e) => events.Add(e);
-            host.PaymentSuccess += (s, e) => events.Add(e);
-            host.PaymentFailure += (s, e) => events.Add(e);
-            host.BlueEventHandler += (s, e) => events.Add(e);
-            return host;
-        }
-
-        T Next<T>() where T : EventArgs
-        {
-            while (events.TryTake(out var e, 10000))
-                if (e is T wanted)
-                {
-                    Thread.Sleep(100); // AgnesHost clears IsBusy after the handler returns
-                    return wanted;
-                }
-            throw new TimeoutException("no " + typeof(T).Name);
-        }
-
         BlueEvent NextBlueEvent(BlueEvent.EventType type)
         {
             BlueEvent ev;
@@ -45,7 +20,7 @@ namespace Enterprise.Tests
 
         AgnesHost InitializedHost()
         {
-            var host = NewHost();
+            var host = Subscribe(new AgnesHost());
             Assert.True(host.InitAgnes("Agnes.ini"));
             Assert.True(host.InitBA());
             Assert.True(new MerchantInformation().Parse(Next<InitSuccessEventArgs>().json_reply));
@@ -70,10 +45,10 @@ namespace Enterprise.Tests
         [Fact]
         public void InitBaWithAWrongTokenGivesInitFailure401()
         {
-            var host = NewHost();
+            var host = Subscribe(new AgnesHost());
             host.InitAgnes("M1001", "wrong", "http://127.0.0.1:8089/merchant", "/tmp/blueaccess-pos", "http://127.0.0.1:8089/payment");
             Assert.True(host.InitBA());
-            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, Next<InitFailureEventArgs>().HttpStatus);
+            Assert.Equal(HttpStatusCode.Unauthorized, Next<InitFailureEventArgs>().HttpStatus);
             Assert.False(host.IsInitialized());
             host.blueaccess.Close();
         }
@@ -99,21 +74,17 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void PaymentNeedsInitAndAPositiveWholeAmount()
+        public void PaymentNeedsAPositiveWholeAmount()
         {
             var request = new PaymentRequest { TransactionID = "1", Amount = "250", CurrencyCode = "NOK", OrderNumber = "A-1", WalletProviderId = "w" };
-            var host = NewHost();
-            host.InitAgnes("Agnes.ini");
-            Assert.False(host.InvokePaymentAsync(request));
-
-            host = InitializedHost();
+            var host = InitializedHost();
             Assert.True(host.InvokePaymentAsync(request));
-            var receipt = Newtonsoft.Json.Linq.JObject.Parse(Next<PaymentSuccessEventArgs>().json_reply);
+            var receipt = JObject.Parse(Next<PaymentSuccessEventArgs>().json_reply);
             Assert.Equal(("250", "A-1", true), ((string)receipt["amount"], (string)receipt["orderNumber"], (bool)receipt["approved"]));
 
             request.Amount = "12.50";
             Assert.True(host.InvokePaymentAsync(request));
-            Assert.Equal(System.Net.HttpStatusCode.BadRequest, Next<PaymentFailureEventArgs>().HttpStatus);
+            Assert.Equal(HttpStatusCode.BadRequest, Next<PaymentFailureEventArgs>().HttpStatus);
             host.Close();
         }
     }

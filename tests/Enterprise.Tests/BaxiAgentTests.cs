@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -9,10 +8,9 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
-    public class BaxiAgentTests : IClassFixture<AgentStandIn>
+    public class BaxiAgentTests : EventQueue, IClassFixture<AgentStandIn>
     {
         readonly AgentStandIn agent;
-        readonly BlockingCollection<EventArgs> events = new BlockingCollection<EventArgs>();
 
         public BaxiAgentTests(AgentStandIn agent)
         {
@@ -21,18 +19,7 @@ namespace Enterprise.Tests
 
         BaxiCtrl OpenCtrl()
         {
-            var ctrl = new BaxiCtrl();
-            ctrl.OnTerminalReady += (s, e) => events.Add(e);
-            ctrl.OnDisplayText += (s, e) => events.Add(e);
-            ctrl.OnPrintText += (s, e) => events.Add(e);
-            ctrl.OnLocalMode += (s, e) => events.Add(e);
-            ctrl.OnLastFinancialResult += (s, e) => events.Add(e);
-            ctrl.OnError += (s, e) => events.Add(e);
-            ctrl.OnTLDReceived += (s, e) => events.Add(e);
-            ctrl.OnJsonReceived += (s, e) => events.Add(e);
-            ctrl.OnStdRsp += (s, e) => events.Add(e);
-            ctrl.OnBarcodeReader += (s, e) => events.Add(e);
-            ctrl.OnActivateBTCompanion += (s, e) => events.Add(e);
+            var ctrl = Subscribe(new BaxiCtrl());
             Open(ctrl);
             return ctrl;
         }
@@ -44,31 +31,29 @@ namespace Enterprise.Tests
             Assert.True(ctrl.IsOpen());
         }
 
-        T Next<T>() where T : EventArgs
-        {
-            while (events.TryTake(out var e, 10000))
-                if (e.GetType() == typeof(T))
-                    return (T)e;
-            throw new TimeoutException("no " + typeof(T).Name);
-        }
-
         static string Log()
         {
             return File.ReadAllText("log/BaxiClient.ECR1.log");
         }
 
+        static int Pay(BaxiCtrl ctrl, int amount)
+        {
+            return ctrl.TransferAmount(new TransferAmountArgs { OperID = "1", Type1 = 48, Amount1 = amount });
+        }
+
         [Fact]
         public void OpenSendsThePropertiesAndLoadsTheAgents()
         {
-            var ctrl = new BaxiCtrl();
+            var ctrl = Subscribe(new BaxiCtrl());
             ctrl.PrinterWidth = 42;
-            ctrl.OnTerminalReady += (s, e) => events.Add(e);
             string old = Path.Combine("log", "BaxiClient.old.log");
             File.WriteAllText(old, "");
             File.SetLastWriteTime(old, DateTime.Now.AddDays(-31));
             Open(ctrl);
 
+            Assert.True(agent.Printed("\"EcrID\":\"ECR1\""));
             Assert.True(agent.Printed("\"PrinterWidth\":42"));
+            Assert.Contains("BaxiClient.xml ****", Log());
             Assert.Contains("BaxiProperty.PrinterWidth           = 42", Log());
             Assert.Equal(("80000001", "Terminal1"), (ctrl.TerminalID, ctrl.ClientID));
             Assert.True(ctrl.GetTLDTag(Encoding.ASCII.GetBytes("1005"), ctrl.TerminalDeviceData_TLD, out byte[] version));
@@ -79,16 +64,29 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void TransferAmountIsApprovedForAPositiveAmountOnly()
+        public void InjectedSettingsOverrideTheFile()
+        {
+            var ctrl = Subscribe(new BaxiCtrl("127.0.0.1", "6000", "ECR9", "log9", ""));
+            Open(ctrl);
+            Assert.True(agent.Printed("\"EcrID\":\"ECR9\""));
+            Assert.Contains("Inject Settings", File.ReadAllText("log9/BaxiClient.ECR9.log"));
+            ctrl.Close();
+        }
+
+        [Fact]
+        public void TransferAmountIsApprovedForAPositiveAmountAndReopenGivesItBack()
         {
             var ctrl = OpenCtrl();
-            Assert.Equal(1, ctrl.TransferAmount(new TransferAmountArgs { OperID = "1", Type1 = 48, Amount1 = 250 }));
+            Assert.Equal(1, Pay(ctrl, 250));
             Assert.Equal("Amount 250", Next<DisplayTextEventArgs>().DisplayText);
             Assert.Contains("APPROVED", Next<PrintTextEventArgs>().PrintText);
             var approved = Next<LocalModeEventArgs>();
             Assert.Equal((0, 250), (approved.Result, approved.TotalAmount));
+            ctrl.Close();
+            Open(ctrl);
+            Assert.Equal(250, Next<LastFinancialResultEventArgs>().TotalAmount);
 
-            ctrl.TransferAmount(new TransferAmountArgs { OperID = "1", Type1 = 48, Amount1 = 0 });
+            Pay(ctrl, 0);
             Assert.Equal(2, Next<LocalModeEventArgs>().Result);
             ctrl.Close();
         }
@@ -102,7 +100,7 @@ namespace Enterprise.Tests
             Next<LocalModeEventArgs>();
             foreach (int amount in new[] { 100, 0, 250 })
             {
-                ctrl.TransferAmount(new TransferAmountArgs { OperID = "1", Type1 = 48, Amount1 = amount });
+                Pay(ctrl, amount);
                 Next<LocalModeEventArgs>();
             }
             ctrl.Administration(administration);
@@ -126,11 +124,11 @@ namespace Enterprise.Tests
             Assert.Equal(8021, Next<BaxiErrorEventArgs>().ErrorCode);
 
             ctrl.TransferCardData(new TransferCardDataArgs { TrackType = 2, TrackData = "1234567" });
-            Assert.Equal("TransferCardData OK: track 2, 7 characters", Next<StdRspReceivedArgs>().Response);
+            Assert.Contains("\"TrackData\":\"1234567\"", Next<StdRspReceivedArgs>().Response);
             ctrl.BiBAdministration(new BiBAdministrationArgs { OperID = "1", AdmCode = 7 });
-            Assert.Equal("BiBAdministration OK: 7", Next<StdRspReceivedArgs>().Response);
+            Assert.Contains("\"AdmCode\":7", Next<StdRspReceivedArgs>().Response);
             ctrl.BiBTransaction(new BiBTransactionArgs { Amount = 90, TransactionData = "x" });
-            Assert.Equal("BiBTransaction OK: amount 90, x", Next<StdRspReceivedArgs>().Response);
+            Assert.Contains("\"Amount\":90", Next<StdRspReceivedArgs>().Response);
             ctrl.Close();
         }
 
@@ -145,18 +143,6 @@ namespace Enterprise.Tests
             ctrl.Close();
             Assert.Equal(1, ctrl.SendJson(new SendJsonArgs { JsonData = "{}" }));
             Assert.Equal(8020, Next<BaxiErrorEventArgs>().ErrorCode);
-        }
-
-        [Fact]
-        public void ReopenAfterATransactionGivesTheLastFinancialResult()
-        {
-            var ctrl = OpenCtrl();
-            ctrl.TransferAmount(new TransferAmountArgs { OperID = "1", Type1 = 48, Amount1 = 75 });
-            Next<LocalModeEventArgs>();
-            ctrl.Close();
-            Open(ctrl);
-            Assert.Equal(75, Next<LastFinancialResultEventArgs>().TotalAmount);
-            ctrl.Close();
         }
 
         [Fact]

@@ -1,49 +1,12 @@
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using FENSAREX.BAXI;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Enterprise.Tests
 {
     public class BaxiCtrlTests
     {
-        // Opens the control against a listener that plays the agent; gives the request it receives.
-        static JObject OpenRequest(BaxiCtrl ctrl, int port)
-        {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            var open = Task.Run(ctrl.Open);
-            using (var agent = listener.AcceptTcpClient())
-            {
-                var request = JObject.Parse(new StreamReader(agent.GetStream()).ReadLine());
-                Assert.Equal(1, open.Result);
-                ctrl.Close();
-                listener.Stop();
-                return request;
-            }
-        }
-
-        [Fact]
-        public void NewBaxiCtrlTakesServerEcrAndLogFolderFromBaxiClientXml()
-        {
-            var request = OpenRequest(new BaxiCtrl(), 6000);
-            Assert.Equal(("Open", "ECR1"), ((string)request["Method"], (string)request["EcrID"]));
-            Assert.Contains("BaxiClient.xml ****", File.ReadAllText("log/BaxiClient.ECR1.log"));
-        }
-
-        [Fact]
-        public void InjectedSettingsOverrideTheDefaults()
-        {
-            var request = OpenRequest(new BaxiCtrl("127.0.0.1", "6011", "ECR9", "log9", ""), 6011);
-            Assert.Equal("ECR9", (string)request["EcrID"]);
-            Assert.Contains("Inject Settings", File.ReadAllText("log9/BaxiClient.ECR9.log"));
-        }
-
         [Fact]
         public void OpenWithNoAgentRaises8010And8011()
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -17,7 +18,6 @@ namespace Enterprise.Tests
         readonly List<Process> processes = new List<Process>();
         readonly StringBuilder output = new StringBuilder();
 
-        // whether a stand-in printed the text, within 5 s
         public bool Printed(string text)
         {
             return SpinWait.SpinUntil(() => { lock (output) return output.ToString().Contains(text); }, 5000);
@@ -25,22 +25,16 @@ namespace Enterprise.Tests
 
         public Process Start(string file, string arguments, string readyLine)
         {
-            var process = Process.Start(new ProcessStartInfo(file, arguments)
-            {
-                RedirectStandardOutput = readyLine != null,
-                RedirectStandardInput = true
-            });
+            var process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = readyLine != null, RedirectStandardInput = true });
             processes.Add(process);
             if (readyLine != null)
             {
-                string line = process.StandardOutput.ReadLine();
-                Assert.True(line != null && line.Contains(readyLine), file + " " + arguments + " did not start: " + line);
+                Assert.Contains(readyLine, process.StandardOutput.ReadLine() ?? "");
                 Task.Run(() =>
                 {
-                    string more;
-                    while ((more = process.StandardOutput.ReadLine()) != null)
+                    for (string line; (line = process.StandardOutput.ReadLine()) != null;)
                         lock (output)
-                            output.AppendLine(more);
+                            output.AppendLine(line);
                 });
             }
             return process;
@@ -69,10 +63,7 @@ namespace Enterprise.Tests
             Start("dotnet", "AgnesBackend.dll 8089", "backend stand-in");
         }
     }
-}
 
-namespace Enterprise.Tests
-{
     public class AgentStandIn : StandIns
     {
         public Process Agent;
@@ -85,6 +76,35 @@ namespace Enterprise.Tests
         public void Restart()
         {
             Agent = Start("dotnet", "BaxiAgent.dll 6000", "agent stand-in");
+        }
+    }
+
+    // Collects every event of the objects under test, in order.
+    public class EventQueue
+    {
+        readonly BlockingCollection<EventArgs> events = new BlockingCollection<EventArgs>();
+
+        public T Subscribe<T>(T source)
+        {
+            foreach (var e in typeof(T).GetEvents())
+                e.AddEventHandler(source, Delegate.CreateDelegate(e.EventHandlerType, this, GetType().GetMethod(nameof(Add))));
+            return source;
+        }
+
+        public void Add(object sender, EventArgs e)
+        {
+            events.Add(e);
+        }
+
+        public T Next<T>() where T : EventArgs
+        {
+            while (events.TryTake(out var e, 10000))
+                if (e.GetType() == typeof(T))
+                {
+                    Thread.Sleep(100); // AgnesHost clears IsBusy after the handler returns
+                    return (T)e;
+                }
+            throw new TimeoutException("no " + typeof(T).Name);
         }
     }
 }

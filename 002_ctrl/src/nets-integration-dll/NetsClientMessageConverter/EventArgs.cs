@@ -14,8 +14,6 @@ namespace NetsClientMessageConverter
     public delegate void BarcodeReaderEventHandler(object sender, BarcodeReaderEventArgs args);
     public delegate void ActivateBTCompanionEventHandler(object sender, ActivateBTCompanionEventArgs args);
 
-    // the arguments of the calls, sent to the agent as they are
-
     public class TransferAmountArgs
     {
         public string OperID { get; set; }
@@ -29,15 +27,8 @@ namespace NetsClientMessageConverter
         public int AdmCode { get; set; }
     }
 
-    public class SendTldArgs
-    {
-        public byte[] TldField { get; set; }
-    }
-
-    public class SendJsonArgs
-    {
-        public string JsonData { get; set; }
-    }
+    public class SendTldArgs { public byte[] TldField { get; set; } }
+    public class SendJsonArgs { public string JsonData { get; set; } }
 
     public class TransferCardDataArgs
     {
@@ -45,9 +36,7 @@ namespace NetsClientMessageConverter
         public string TrackData { get; set; }
     }
 
-    public class BiBAdministrationArgs : AdministrationArgs
-    {
-    }
+    public class BiBAdministrationArgs : AdministrationArgs { }
 
     public class BiBTransactionArgs
     {
@@ -55,11 +44,7 @@ namespace NetsClientMessageConverter
         public string TransactionData { get; set; }
     }
 
-    // the arguments of the events, read from the agent's messages
-
-    public class TerminalReadyEventArgs : EventArgs
-    {
-    }
+    public class TerminalReadyEventArgs : EventArgs { }
 
     public class LocalModeEventArgs : EventArgs
     {
@@ -69,19 +54,9 @@ namespace NetsClientMessageConverter
         public string TruncatedPan { get; set; }
     }
 
-    public class LastFinancialResultEventArgs : LocalModeEventArgs
-    {
-    }
-
-    public class DisplayTextEventArgs : EventArgs
-    {
-        public string DisplayText { get; set; }
-    }
-
-    public class PrintTextEventArgs : EventArgs
-    {
-        public string PrintText { get; set; }
-    }
+    public class LastFinancialResultEventArgs : LocalModeEventArgs { }
+    public class DisplayTextEventArgs : EventArgs { public string DisplayText { get; set; } }
+    public class PrintTextEventArgs : EventArgs { public string PrintText { get; set; } }
 
     public class BaxiErrorEventArgs : EventArgs
     {
@@ -95,23 +70,8 @@ namespace NetsClientMessageConverter
         public byte[] TldData { get; set; }
     }
 
-    public class JsonReceivedArgs : EventArgs
-    {
-        public string JsonString { get; set; }
-    }
-
-    public class StdRspReceivedArgs : EventArgs
-    {
-        public string Response { get; set; }
-    }
-
-    public class BarcodeReaderEventArgs : EventArgs
-    {
-        public string BarcodeText { get; set; }
-    }
-
-    public class ActivateBTCompanionEventArgs : EventArgs
-    {
-        public string Address { get; set; }
-    }
+    public class JsonReceivedArgs : EventArgs { public string JsonString { get; set; } }
+    public class StdRspReceivedArgs : EventArgs { public string Response { get; set; } }
+    public class BarcodeReaderEventArgs : EventArgs { public string BarcodeText { get; set; } }
+    public class ActivateBTCompanionEventArgs : EventArgs { public string Address { get; set; } }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -6,25 +7,14 @@ using System.Threading;
 
 namespace NetsClientSocket
 {
-    /// <summary>
-    /// TCP client towards the Baxi agent service. It connects in the background, sends and receives
-    /// lines, and connects again when the link drops while AutoReconnect is on.
-    /// </summary>
+    // TCP client towards the Baxi agent service: connects in the background, sends and receives lines,
+    // and connects again when the link drops while AutoReconnect is on.
     public class AsyncClientSocket
     {
-        public enum ConnectionStatus
-        {
-            Connecting,
-            Connected,
-            Disconnected,
-            ConnectFailed
-        }
+        public enum ConnectionStatus { Connecting, Connected, Disconnected, ConnectFailed }
 
-        public delegate void LineReceivedHandler(AsyncClientSocket sender, string line);
-        public delegate void StatusChangedHandler(AsyncClientSocket sender, ConnectionStatus status);
-        public event LineReceivedHandler OnLineReceived;
-        public event StatusChangedHandler OnStatusChanged;
-
+        public event Action<string> OnLineReceived;
+        public event Action<AsyncClientSocket, ConnectionStatus> OnStatusChanged;
         public bool AutoReconnect { get; set; }
         public ConnectionStatus ConnectionState { get; private set; }
 
@@ -84,17 +74,20 @@ namespace NetsClientSocket
                     {
                         client.Connect(address, port);
                         wasConnected = true;
+                        lock (sync)
+                            writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false));
+                        SetState(ConnectionStatus.Connected);
+                        var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+                        for (string line; (line = reader.ReadLine()) != null;)
+                            OnLineReceived?.Invoke(line);
+                        SetState(ConnectionStatus.Disconnected);
                     }
                     catch (SocketException)
                     {
                         SetState(ConnectionStatus.ConnectFailed);
                     }
-                    if (client.Connected)
+                    catch (IOException)
                     {
-                        lock (sync)
-                            writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false));
-                        SetState(ConnectionStatus.Connected);
-                        ReadLines(new StreamReader(client.GetStream(), Encoding.UTF8));
                         SetState(ConnectionStatus.Disconnected);
                     }
                 }
@@ -107,19 +100,6 @@ namespace NetsClientSocket
                     }
                 }
                 Thread.Sleep(1000);
-            }
-        }
-
-        private void ReadLines(StreamReader reader)
-        {
-            try
-            {
-                string line;
-                while ((line = reader.ReadLine()) != null)
-                    OnLineReceived?.Invoke(this, line);
-            }
-            catch (IOException)
-            {
             }
         }
 

@@ -2,8 +2,7 @@ namespace eu.nets.AgnesHost {
 	using System;
 	using System.IO;
 
-	// Reads an ini file the way Windows' GetPrivateProfileString does: [section] and key=value lines,
-	// names case-insensitive, values trimmed, ; comments, and "" where the file, section or key is missing.
+	// reads as Windows' GetPrivateProfileString: names case-insensitive, values trimmed, "" where missing
 	public class IniFile {
 		private String path;
 

@@ -4,9 +4,7 @@ using System.Runtime.CompilerServices;
 
 namespace BaxiAgentService.Log
 {
-    /// <summary>
-    /// The client's log: a line per call with the time and the calling method, in LogDir/LogName.log.
-    /// </summary>
+    // a line per call, with the time and the calling method, in LogDir/LogName.log
     public static class Logger
     {
         public const string CLIENTNAME = "BaxiClient";
@@ -14,15 +12,8 @@ namespace BaxiAgentService.Log
         public static string LogDir { get; set; } = ".";
         private static readonly object sync = new object();
 
-        public static void Msg(string text, [CallerMemberName] string caller = "")
-        {
-            Write("MSG ", caller, text);
-        }
-
-        public static void Warn(string text, [CallerMemberName] string caller = "")
-        {
-            Write("WARN", caller, text);
-        }
+        public static void Msg(string text, [CallerMemberName] string caller = "") => Write("MSG ", caller, text);
+        public static void Warn(string text, [CallerMemberName] string caller = "") => Write("WARN", caller, text);
 
         public static void deleteObsoleteLogs(int days)
         {

@@ -1,9 +1,6 @@
 namespace ClientMessageConverter.API
 {
-    /// <summary>
-    /// The properties of the Baxi session: sent to the agent on Open, and taken back from its
-    /// LoadBaxiProperties message.
-    /// </summary>
+    // sent to the agent on Open, taken back from its LoadBaxiProperties
     public class BaxiProperties
     {
         public string Version { get; set; }

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using ClientMessageConverter.API;
 using NetsClientSocket;
@@ -9,11 +10,7 @@ using Newtonsoft.Json.Linq;
 
 namespace NetsClientMessageConverter.API
 {
-    /// <summary>
-    /// Turns BaxiCtrl's calls into requests to the Baxi agent service, one JSON object a line:
-    /// {"Method":…,"EcrID":…,"ClientID":…,"Args":{…}}, and the agent's messages {"Event":…,"Args":{…}}
-    /// back into events.
-    /// </summary>
+    // BaxiCtrl's calls as JSON lines {"Method","EcrID","ClientID","Args"} to the agent; its lines {"Event","Args"} as events
     public class ClientConverter
     {
         public delegate void ConnectionStatusChanged(AsyncClientSocket sender, AsyncClientSocket.ConnectionStatus status);
@@ -43,19 +40,16 @@ namespace NetsClientMessageConverter.API
             this.ecrID = ecrID;
             this.socket = socket;
             baxiProperties = new BaxiProperties();
-            socket.OnStatusChanged += Socket_OnStatusChanged;
+            socket.OnStatusChanged += (sender, status) =>
+            {
+                open &= status == AsyncClientSocket.ConnectionStatus.Connected;
+                OnConnectionStatusChanged?.Invoke(sender, status);
+            };
             socket.OnLineReceived += Socket_OnLineReceived;
         }
 
-        public void Connect()
-        {
-            socket.Connect();
-        }
-
-        public int Open(string clientID, bool reactivate)
-        {
-            return Send("Open", clientID, baxiProperties);
-        }
+        public void Connect() => socket.Connect();
+        public int Open(string clientID, bool reactivate) => Send("Open", clientID, baxiProperties);
 
         public int Close(string clientID)
         {
@@ -63,63 +57,25 @@ namespace NetsClientMessageConverter.API
             return Send("Close", clientID, null);
         }
 
-        public bool IsOpen()
-        {
-            return open;
-        }
+        public bool IsOpen() => open;
+        public int TransferAmount(TransferAmountArgs args, string clientID) => Send("TransferAmount", clientID, args);
+        public int Administration(AdministrationArgs args, string clientID) => Send("Administration", clientID, args);
+        public int HandleSendTld(SendTldArgs args, string clientID) => Send("SendTLD", clientID, args);
+        public int HandleSendJson(SendJsonArgs args, string clientID) => Send("SendJson", clientID, args);
+        public int HandleTransferCardData(TransferCardDataArgs args, string clientID) => Send("TransferCardData", clientID, args);
+        public int HandleBibAdministration(BiBAdministrationArgs args, string clientID) => Send("BiBAdministration", clientID, args);
+        public int HandleBibTransaction(BiBTransactionArgs args, string clientID) => Send("BiBTransaction", clientID, args);
 
-        public int TransferAmount(TransferAmountArgs args, string clientID)
-        {
-            return Send("TransferAmount", clientID, args);
-        }
+        public void RaiseError(int errorCode, string errorString) => OnError?.Invoke(this, new BaxiErrorEventArgs { ErrorCode = errorCode, ErrorString = errorString });
 
-        public int Administration(AdministrationArgs args, string clientID)
-        {
-            return Send("Administration", clientID, args);
-        }
-
-        public int HandleSendTld(SendTldArgs args, string clientID)
-        {
-            return Send("SendTLD", clientID, args);
-        }
-
-        public int HandleSendJson(SendJsonArgs args, string clientID)
-        {
-            return Send("SendJson", clientID, args);
-        }
-
-        public int HandleTransferCardData(TransferCardDataArgs args, string clientID)
-        {
-            return Send("TransferCardData", clientID, args);
-        }
-
-        public int HandleBibAdministration(BiBAdministrationArgs args, string clientID)
-        {
-            return Send("BiBAdministration", clientID, args);
-        }
-
-        public int HandleBibTransaction(BiBTransactionArgs args, string clientID)
-        {
-            return Send("BiBTransaction", clientID, args);
-        }
-
-        public void RaiseError(int errorCode, string errorString)
-        {
-            OnError?.Invoke(this, new BaxiErrorEventArgs { ErrorCode = errorCode, ErrorString = errorString });
-        }
-
-        /// <summary>
-        /// Finds the first element with the wanted tag in a TLD buffer: elements of a 4-byte ASCII tag,
-        /// a 4-digit ASCII length and the data. False where the tag is absent or the buffer is cut short.
-        /// </summary>
+        // TLD elements: a 4-byte ASCII tag, a 4-digit ASCII length, the data
         public bool GetTLDTag(byte[] wantedTldTag, byte[] tldBuffer, out byte[] wantedTldTagValue)
         {
             wantedTldTagValue = null;
             int pos = 0;
             while (pos + 8 <= tldBuffer.Length)
             {
-                int length;
-                if (!int.TryParse(Encoding.ASCII.GetString(tldBuffer, pos + 4, 4), NumberStyles.None, CultureInfo.InvariantCulture, out length)
+                if (!int.TryParse(Encoding.ASCII.GetString(tldBuffer, pos + 4, 4), NumberStyles.None, CultureInfo.InvariantCulture, out int length)
                     || pos + 8 + length > tldBuffer.Length)
                     return false;
                 if (tldBuffer.Skip(pos).Take(4).SequenceEqual(wantedTldTag))
@@ -134,70 +90,27 @@ namespace NetsClientMessageConverter.API
 
         private int Send(string method, string clientID, object args)
         {
-            string request = JsonConvert.SerializeObject(new { Method = method, EcrID = ecrID, ClientID = clientID, Args = args });
-            if (socket.Send(request))
-            {
-                baxiProperties.MethodRejectCode = 0;
-                baxiProperties.MethodRejectInfo = "";
-                return 1;
-            }
-            baxiProperties.MethodRejectCode = 1;
-            baxiProperties.MethodRejectInfo = method + " not sent, connection " + socket.ConnectionState;
-            return 0;
+            bool sent = socket.Send(JsonConvert.SerializeObject(new { Method = method, EcrID = ecrID, ClientID = clientID, Args = args }));
+            baxiProperties.MethodRejectCode = sent ? 0 : 1;
+            baxiProperties.MethodRejectInfo = sent ? "" : method + " not sent, connection " + socket.ConnectionState;
+            return sent ? 1 : 0;
         }
 
-        private void Socket_OnStatusChanged(AsyncClientSocket sender, AsyncClientSocket.ConnectionStatus status)
-        {
-            if (status != AsyncClientSocket.ConnectionStatus.Connected)
-                open = false;
-            OnConnectionStatusChanged?.Invoke(sender, status);
-        }
-
-        private void Socket_OnLineReceived(AsyncClientSocket sender, string line)
+        // the agent's event names are those of the events here without "On"
+        private void Socket_OnLineReceived(string line)
         {
             JObject message = JObject.Parse(line);
-            JObject args = (JObject)message["Args"] ?? new JObject();
-            switch ((string)message["Event"])
+            JObject args = message["Args"] as JObject ?? new JObject();
+            string name = (string)message["Event"];
+            if (name == "LoadBaxiProperties")
             {
-                case "LoadBaxiProperties":
-                    JsonConvert.PopulateObject(args.ToString(), baxiProperties);
-                    open = true;
-                    OnLoadBaxiProperties?.Invoke(this, baxiProperties);
-                    break;
-                case "TerminalReady":
-                    OnTerminalReady?.Invoke(this, args.ToObject<TerminalReadyEventArgs>());
-                    break;
-                case "DisplayText":
-                    OnDisplayText?.Invoke(this, args.ToObject<DisplayTextEventArgs>());
-                    break;
-                case "PrintText":
-                    OnPrintText?.Invoke(this, args.ToObject<PrintTextEventArgs>());
-                    break;
-                case "LocalMode":
-                    OnLocalMode?.Invoke(this, args.ToObject<LocalModeEventArgs>());
-                    break;
-                case "LastFinancialResult":
-                    OnLastFinancialResult?.Invoke(this, args.ToObject<LastFinancialResultEventArgs>());
-                    break;
-                case "TLDReceived":
-                    OnTLDReceived?.Invoke(this, args.ToObject<TLDReceivedArgs>());
-                    break;
-                case "JsonReceived":
-                    OnJsonReceived?.Invoke(this, args.ToObject<JsonReceivedArgs>());
-                    break;
-                case "StdRsp":
-                    OnStdRsp?.Invoke(this, args.ToObject<StdRspReceivedArgs>());
-                    break;
-                case "BarcodeReader":
-                    OnBarcodeReader?.Invoke(this, args.ToObject<BarcodeReaderEventArgs>());
-                    break;
-                case "ActivateBTCompanion":
-                    OnActivateBTCompanion?.Invoke(this, args.ToObject<ActivateBTCompanionEventArgs>());
-                    break;
-                case "Error":
-                    OnError?.Invoke(this, args.ToObject<BaxiErrorEventArgs>());
-                    break;
+                JsonConvert.PopulateObject(args.ToString(), baxiProperties);
+                open = true;
             }
+            FieldInfo handlers = typeof(ClientConverter).GetField("On" + name, BindingFlags.Instance | BindingFlags.NonPublic);
+            Delegate handler = handlers?.GetValue(this) as Delegate;
+            Type argsType = handlers?.FieldType.GetMethod("Invoke").GetParameters()[1].ParameterType;
+            handler?.DynamicInvoke(this, name == "LoadBaxiProperties" ? baxiProperties : args.ToObject(argsType));
         }
     }
 }
