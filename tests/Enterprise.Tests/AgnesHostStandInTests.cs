@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Text;
 using eu.nets.AgnesHost;
@@ -43,14 +44,21 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void InitBaWithAWrongTokenGivesInitFailure401()
+        public void InitBaWithABadUrlOrAWrongTokenFailsAndCanBeTriedAgain()
         {
             var host = Subscribe(new AgnesHost());
+            host.InitAgnes("M1001", "T-5f3a9c1e", "", "/tmp/blueaccess-pos", "http://127.0.0.1:8089/payment");
+            Assert.Throws<UriFormatException>(() => host.InitBA());
+
             host.InitAgnes("M1001", "wrong", "http://127.0.0.1:8089/merchant", "/tmp/blueaccess-pos", "http://127.0.0.1:8089/payment");
             Assert.True(host.InitBA());
             Assert.Equal(HttpStatusCode.Unauthorized, Next<InitFailureEventArgs>().HttpStatus);
             Assert.False(host.IsInitialized());
-            host.blueaccess.Close();
+
+            host.InitAgnes("Agnes.ini"); // neither failure kept the host busy or the port open
+            Assert.True(host.InitBA());
+            Next<InitSuccessEventArgs>();
+            host.Close();
         }
 
         [Fact]

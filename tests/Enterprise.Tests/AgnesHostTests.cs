@@ -28,6 +28,18 @@ namespace Enterprise.Tests
             string log = File.ReadAllText(Path.Combine("log", $"agneslog_{now.Year}_{now.Month:D2}_{now.Day:D2}.log"));
             Assert.Contains("InvokePaymentAsync IsBusy or !InitOK", log);
             Assert.DoesNotContain("BlueAccess event recieved", log);
+
+            string home = Directory.GetCurrentDirectory(); // a folder removed under it: Agnes.ini can't be read
+            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
+            Directory.Delete(Directory.GetCurrentDirectory());
+            try
+            {
+                Assert.Null(new AgnesHost().DeviceTimeout);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(home);
+            }
         }
 
         const string Merchant = "{\"name\":\"Kiosk\",\"logo\":\"k.png\",\"chain\":\"K\",\"parentCompany\":\"KG\",\"gln\":\"7080001\",\"issuers\":{\"visa\":true}}";

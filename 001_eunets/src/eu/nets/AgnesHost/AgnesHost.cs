@@ -82,6 +82,7 @@ namespace eu.nets.AgnesHost {
 		public AgnesHost() {
 			try {
 				InitOk = false;
+				_fileAccess = new Log();
 				try {
 					iniFile = new IniFile(System.IO.Directory.GetCurrentDirectory() + @"\Agnes.ini");
 					LogFilePrefix = iniFile.Read("LogFilePrefix", "AgnesLog");
@@ -95,7 +96,6 @@ namespace eu.nets.AgnesHost {
 				} catch (Exception e) {
 					_fileAccess.WriteToLog(enTraceLevel.LOG_ERR, e.ToString());
 				}
-				_fileAccess = new Log();
 				_fileAccess.Initialize(int.Parse(TraceLevel), LogFilePath, LogFilePrefix, int.Parse(LogAutoDeleteDays));
 			} catch (Exception e) {
 				_fileAccess.WriteToLog(enTraceLevel.LOG_ERR, e.ToString());
@@ -142,6 +142,7 @@ namespace eu.nets.AgnesHost {
 					eventargs.exception = (System.Net.WebException)args.Error;
 				}
 				SetState(AgnesHostState.STATE_UNINITIALIZED);
+				blueaccess.Close();
 				OnInitFailure(eventargs);
 			} else if (!args.Cancelled && args.Result != null) {
 				InitSuccessEventArgs eventargs = new InitSuccessEventArgs();
@@ -157,6 +158,7 @@ namespace eu.nets.AgnesHost {
 				_fileAccess.WriteToLog(enTraceLevel.LOG_TRACE, "InitAsyncCompleted: ERROR");
 				eventargs.errormessage = "Unknown error: " + args.ToString();
 				SetState(AgnesHostState.STATE_UNINITIALIZED);
+				blueaccess.Close();
 				OnInitFailure(eventargs);
 			}
 			IsBusy = false;
@@ -193,6 +195,7 @@ namespace eu.nets.AgnesHost {
 		public Boolean InitBA() {
 			Boolean r = false;
 			if (!IsBusy && !InitOk) {
+				System.Uri merchantUri = new System.Uri(merchangGetUrl);
 				IsBusy = true;
 				blueaccess = new BlueAccessLibrary();
 				if (!blueaccess.Init(bleComPort, new BlueAccessLibrary.BlueEventHandler(InternalBlueEventHandler))) {
@@ -212,7 +215,7 @@ namespace eu.nets.AgnesHost {
 				webClient.Headers.Add("pragma", "no-cache");
 				webClient.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
 				webClient.UploadStringCompleted += new UploadStringCompletedEventHandler(InitAsyncCompleted);
-				webClient.UploadStringAsync(new System.Uri(merchangGetUrl), "POST", json);
+				webClient.UploadStringAsync(merchantUri, "POST", json);
 				r = webClient.IsBusy;
 			}
 			return r;
