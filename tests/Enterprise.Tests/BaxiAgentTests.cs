@@ -66,9 +66,10 @@ namespace Enterprise.Tests
         [Fact]
         public void InjectedSettingsOverrideTheFile()
         {
-            var ctrl = Subscribe(new BaxiCtrl("127.0.0.1", "6000", "ECR9", "log9", ""));
+            var ctrl = Subscribe(new BaxiCtrl("127.0.0.1", "6000", "ECR9", "log9", "POS7"));
             Open(ctrl);
-            Assert.True(agent.Printed("\"EcrID\":\"ECR9\""));
+            Assert.True(agent.Printed("\"EcrID\":\"ECR9\",\"ClientID\":\"POS7\""));
+            Assert.Equal("POS7", ctrl.ClientID);
             Assert.Contains("Inject Settings", File.ReadAllText("log9/BaxiClient.ECR9.log"));
             ctrl.Close();
         }

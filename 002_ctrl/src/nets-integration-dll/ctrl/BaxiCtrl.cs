@@ -27,9 +27,8 @@ namespace FENSAREX.BAXI
         ActivateBTCompanionEventHandler mActivateBTCompanionEventHandler;
 
         public string clientID {
-            get { return "Terminal1"; }
-            set {}
-        }
+            get; set;
+        } = "Terminal1";
         public string Version { get { return clientConverter.baxiProperties.Version; } }
 
         public int TerminalReady {
