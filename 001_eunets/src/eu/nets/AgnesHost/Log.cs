@@ -53,11 +53,10 @@ namespace eu.nets.AgnesHost {
 					SetupOutputFile();
 				}
 				lock (_lock) {
-					if (_logfileDir != null) {
-						if (_outfileHandle != null) {
-							_outfileHandle.WriteLine(TimeStamp + "<" + tracelevel + "> " + msg);
-							_outfileHandle.Flush();
-						}
+					string line = TimeStamp + "<" + tracelevel + "> " + msg;
+					if (_outfileHandle != null) {
+						_outfileHandle.WriteLine(line);
+						_outfileHandle.Flush();
 					}
 				}
 			}
@@ -76,7 +75,7 @@ namespace eu.nets.AgnesHost {
 					if (Hex) {
 						tempArr = new byte[1];
 					} else {
-						tempArr = new byte[3];
+						tempArr = new byte[1];
 					}
 					lineBuff = " ";
 					for (int pos = 0; pos < data.GetLength(0); pos++) {
@@ -125,8 +124,8 @@ namespace eu.nets.AgnesHost {
 		/// </summary>
 		/// <param name="autodeletedays"></param>
 		private void DeleteOldLogFile(int autodeletedays) {
-			DirectoryInfo dirInfo = new DirectoryInfo(_logfileDir + "\\" + _logPrefix + "\\");
-			FileInfo[] fileInfo = dirInfo.GetFiles();
+			DirectoryInfo dirInfo = new DirectoryInfo(_logfileDir);
+			FileInfo[] fileInfo = dirInfo.GetFiles(_logPrefix + "*.log");
 			foreach (FileInfo file in fileInfo) {
 				if (file.FullName.Contains(".cfg") == true || file.FullName.Contains("important.txt") == true) {
 					continue;

@@ -31,7 +31,7 @@ namespace eu.nets.BlueAccess {
 						}
 					}
 				}
-				String portname = "\\\\.\\" + deviceString;
+				String portname = deviceString.StartsWith("\\\\.\\") ? deviceString : "\\\\.\\" + deviceString;
 
 				_serialPort = new SerialPort(portname);
 				_serialPort.BaudRate = 115200;
@@ -92,17 +92,18 @@ namespace eu.nets.BlueAccess {
 			}
 		}
 
-		public void SendMessage(byte[] data, int length) {
+		public Boolean SendMessage(byte[] data, int length) {
 
 			int ms_sent = 150; //time sent after write [ms]
 			int ms_per_char = 1; //ca 9600kb pr.sek. 9600b pr 10ms, 115kb pr sek, 115b pr 1ms = 1B pr.ms
 			ms_sent = (data.Length * ms_per_char) + 100;
 			Console.WriteLine("Serial_IO.SendMessage(): data length: " + length + " = " + data.Length);
-			InternalWrite(data, ms_sent);
-			Console.WriteLine("Serial_IO.SendMessage(): Completed");
+			Boolean sent = InternalWrite(data, ms_sent);
+			Console.WriteLine("Serial_IO.SendMessage(): Completed, sent = " + sent);
+			return sent;
 		}
 
-		private void InternalWrite(Byte[] wrapperData, long timeout) {
+		private Boolean InternalWrite(Byte[] wrapperData, long timeout) {
 			// timeout is now a parameter in case we require specific timeout on particular messages
 
 			// Compose the request
@@ -154,8 +155,10 @@ namespace eu.nets.BlueAccess {
 					Thread.Sleep(10);
 					Open(_serialPort.PortName, _dataRXcallback);
 				}
+				return _writeComplete;
 			} catch (Exception exp) {
 				Console.WriteLine("Error in InternalWrite(). e=" + exp.Message + ", stacktrace=" + exp.StackTrace);
+				return false;
 			}
 		}
 
