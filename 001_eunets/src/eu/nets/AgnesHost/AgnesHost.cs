@@ -12,7 +12,7 @@ namespace eu.nets.AgnesHost {
 		private String LogAutoDeleteDays = "30";
 		private AgnesHostState state;
 		private IniFile iniFile;
-		private string merchangGetUrl;
+		private string merchantUrl;
 		private string paymentUrl;
 		private string bleComPort;
 		private Boolean InitOk;
@@ -169,7 +169,7 @@ namespace eu.nets.AgnesHost {
 				iniFile = new IniFile(iniFilePath);
 				mID = iniFile.Read("MerchantID", "ECommerce");
 				mToken = iniFile.Read("Token", "ECommerce");
-				merchangGetUrl = iniFile.Read("merchant_url", "ECommerce");
+				merchantUrl = iniFile.Read("merchant_url", "ECommerce");
 				bleComPort = iniFile.Read("port", "Bluetooth");
 				paymentUrl = iniFile.Read("payment_url", "ECommerce");
 				return true;
@@ -183,7 +183,7 @@ namespace eu.nets.AgnesHost {
 			try {
 				mID = MerchantID;
 				mToken = Token;
-				merchangGetUrl = merchant_url;
+				merchantUrl = merchant_url;
 				bleComPort = port;
 				paymentUrl = payment_url;
 				return true;
@@ -195,7 +195,7 @@ namespace eu.nets.AgnesHost {
 		public Boolean InitBA() {
 			Boolean r = false;
 			if (!IsBusy && !InitOk) {
-				System.Uri merchantUri = new System.Uri(merchangGetUrl);
+				System.Uri merchantUri = new System.Uri(merchantUrl);
 				IsBusy = true;
 				blueaccess = new BlueAccessLibrary();
 				if (!blueaccess.Init(bleComPort, new BlueAccessLibrary.BlueEventHandler(InternalBlueEventHandler))) {
