@@ -172,7 +172,7 @@ namespace eu.nets.BlueAccess  {
 		private short incomingDatalen;
 		private byte incomingCommand;
 
-		private System.Timers.Timer protocolTimerA;
+		private System.Timers.Timer protocolTimer;
 		private BlueEventHandler evHandler;
 
 		public class Color {
@@ -193,16 +193,16 @@ namespace eu.nets.BlueAccess  {
 		}
 
 		private void StartProtocolTimer() {
-			protocolTimerA = new System.Timers.Timer(2000);
-			protocolTimerA.Elapsed += new ElapsedEventHandler(OnProtocolTimer);
-			protocolTimerA.AutoReset = false;
-			protocolTimerA.Start();
+			protocolTimer = new System.Timers.Timer(2000);
+			protocolTimer.Elapsed += new ElapsedEventHandler(OnProtocolTimer);
+			protocolTimer.AutoReset = false;
+			protocolTimer.Start();
 		}
 
 		private void SetProtocolState(ProtocolState newState) {
-			if (newState == ProtocolState.PROTOCOL_STATE_IDLE && protocolTimerA != null) {
-				protocolTimerA.Stop();
-				protocolTimerA.Dispose();
+			if (newState == ProtocolState.PROTOCOL_STATE_IDLE && protocolTimer != null) {
+				protocolTimer.Stop();
+				protocolTimer.Dispose();
 			}
 			protocolState = newState;
 		}
