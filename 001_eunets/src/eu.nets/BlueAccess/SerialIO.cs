@@ -20,7 +20,7 @@ namespace eu.nets.BlueAccess
                 }
             }
         }
-        public void Disponse()
+        public void Dispose()
         {
             if (_serialPort != null)
             {

@@ -21,7 +21,7 @@ namespace eu.nets.BlueAccess  {
 		public void Close() {
 			if (serialIO != null) {
 				serialIO.Close();
-				serialIO.Disponse();
+				serialIO.Dispose();
 			}
 		}
 

@@ -173,7 +173,7 @@ namespace eu.nets.BlueAccess {
 				Console.WriteLine("Error in InternalAsyncWriteComplete. _serialport closed");			
 		}
 
-		public void Disponse() {
+		public void Dispose() {
 			Close();
 			_serialPort.Dispose();
 		}
