@@ -67,17 +67,9 @@ namespace eu.nets.AgnesHost {
 
         private string GetLogFileLine(string data) {
 
-            DateTime dt_now = DateTime.Now; //local time
-
-            string s_time = dt_now.TimeOfDay.ToString();
-
-
             string s_date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff");
 
-            string retVal = "";
-            retVal = s_date + "  :  " + data + System.Environment.NewLine;
-
-            return retVal;
+            return s_date + "  :  " + data + System.Environment.NewLine;
 
         }
 
@@ -102,7 +94,7 @@ namespace eu.nets.AgnesHost {
 
 
         internal bool Initialize(int traceLevel, string logFilePath, string logFilePrefix, int LogAutoDeleteDays) {
-            _traceLevel = (enTraceLevel)traceLevel; ;
+            _traceLevel = (enTraceLevel)traceLevel;
             _logFilePath = logFilePath;
             _logFilePrefix = logFilePrefix;
             _logAutoDeleteDays = LogAutoDeleteDays;
