@@ -72,11 +72,7 @@ namespace eu.nets.AgnesHost {
 			byte[] tempArr;
 			if (_traceLevel >= (int)tracelevel) {
 				if (data.GetLength(0) > 0) {
-					if (Hex) {
-						tempArr = new byte[1];
-					} else {
-						tempArr = new byte[1];
-					}
+					tempArr = new byte[1];
 					lineBuff = " ";
 					for (int pos = 0; pos < data.GetLength(0); pos++) {
 						tempArr[0] = data[pos];
@@ -177,7 +173,7 @@ namespace eu.nets.AgnesHost {
 			StringBuilder sb = new StringBuilder();
 
 			for (int i = 0; i < val.Length; i++) {
-				sb.Append(((int)(val[i])).ToString("X2"));
+				sb.Append(val[i].ToString("X2"));
 			}
 
 			return sb.ToString();
