@@ -955,9 +955,9 @@ namespace FENSAREX.BAXI
 
             public int Close()
         {
-            int bRes = clientConverter.Close(clientID);
+            int result = clientConverter.Close(clientID);
             clientSocket.AutoReconnect = false;
-            return bRes;
+            return result;
         }
 
             public bool IsOpen()

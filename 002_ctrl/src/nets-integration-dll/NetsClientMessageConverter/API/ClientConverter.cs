@@ -107,9 +107,9 @@ namespace NetsClientMessageConverter.API
                 JsonConvert.PopulateObject(args.ToString(), baxiProperties);
                 open = true;
             }
-            FieldInfo handlers = typeof(ClientConverter).GetField("On" + name, BindingFlags.Instance | BindingFlags.NonPublic);
-            Delegate handler = handlers?.GetValue(this) as Delegate;
-            Type argsType = handlers?.FieldType.GetMethod("Invoke").GetParameters()[1].ParameterType;
+            FieldInfo eventField = typeof(ClientConverter).GetField("On" + name, BindingFlags.Instance | BindingFlags.NonPublic);
+            Delegate handler = eventField?.GetValue(this) as Delegate;
+            Type argsType = eventField?.FieldType.GetMethod("Invoke").GetParameters()[1].ParameterType;
             handler?.DynamicInvoke(this, name == "LoadBaxiProperties" ? baxiProperties : args.ToObject(argsType));
         }
     }
