@@ -243,9 +243,9 @@ namespace eu.nets.BlueAccess  {
 			}
 		}
 
-		private void WriteShortNBO(MemoryStream destination, short length) {
-			destination.WriteByte((byte)((length >> 8) & 0xff));
-			destination.WriteByte((byte)((length >> 0) & 0xff));
+		private void WriteShortNBO(MemoryStream destination, short value) {
+			destination.WriteByte((byte)((value >> 8) & 0xff));
+			destination.WriteByte((byte)((value >> 0) & 0xff));
 		}
 
 		private void SendCommand(byte operating_code, byte[] payload) {
