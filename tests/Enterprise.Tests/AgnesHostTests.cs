@@ -25,15 +25,20 @@ namespace Enterprise.Tests
             Assert.Equal(BlueEvent.EventType.EV_ERROR, error.eventType);
 
             var now = DateTime.Now;
-            string log = File.ReadAllText(Path.Combine("log", $"agneslog_{now.Year}_{now.Month:D2}_{now.Day:D2}.log"));
+            string logFile = Path.Combine("log", $"agneslog_{now.Year}_{now.Month:D2}_{now.Day:D2}.log");
+            string log = File.ReadAllText(logFile);
             Assert.Contains("InvokePaymentAsync IsBusy or !InitOK", log);
             Assert.DoesNotContain("BlueAccess event recieved", log);
 
-            string home = Directory.GetCurrentDirectory(); // a folder removed under it: Agnes.ini can't be read
+            string home = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
-            Directory.Delete(Directory.GetCurrentDirectory());
             try
             {
+                File.WriteAllText("Agnes.ini", "[AgnesLog]\nLogFilePrefix=agneslog\nLogFilePath=log\nTraceLevel=two\n");
+                Assert.False(new AgnesHost().InvokePaymentAsync(new PaymentRequest())); // logged at the default level
+                Assert.Contains("InvokePaymentAsync IsBusy or !InitOK", File.ReadAllText(logFile));
+
+                Directory.Delete(Directory.GetCurrentDirectory(), true); // a folder removed under it: Agnes.ini can't be read
                 Assert.Null(new AgnesHost().DeviceTimeout);
             }
             finally

@@ -96,7 +96,7 @@ namespace eu.nets.AgnesHost {
 				} catch (Exception e) {
 					_fileAccess.WriteToLog(enTraceLevel.LOG_ERR, e.ToString());
 				}
-				_fileAccess.Initialize(int.Parse(TraceLevel), LogFilePath, LogFilePrefix, int.Parse(LogAutoDeleteDays));
+				_fileAccess.Initialize(int.TryParse(TraceLevel, out int traceLevel) ? traceLevel : 2, LogFilePath, LogFilePrefix, int.TryParse(LogAutoDeleteDays, out int autoDeleteDays) ? autoDeleteDays : 30);
 			} catch (Exception e) {
 				_fileAccess.WriteToLog(enTraceLevel.LOG_ERR, e.ToString());
 			}
