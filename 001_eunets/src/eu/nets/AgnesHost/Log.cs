@@ -6,9 +6,9 @@ namespace eu.nets.AgnesHost {
 	public enum enTraceLevel {
 		LOG_NONE,
 		LOG_EMERG,
-		LOG_WARNING,
 		LOG_CRITICAL,
 		LOG_ERR,
+		LOG_WARNING,
 		LOG_INFO,
 		LOG_DEBUG,
 		LOG_TRACE
@@ -109,9 +109,10 @@ namespace eu.nets.AgnesHost {
 				_date_last_opened = DateTime.Today;
 				DeleteOldLogFile(_autoDeleteDays);
 			} catch (Exception exp) {
+				CloseStream();
+				_logfileDir = null;
 				Console.WriteLine(TimeStamp + "Creation of new output file fail I using console instead" + exp.Message);
 				_outfileHandle = Console.Out;
-				_logfileDir = null;
 			}
 		}
 
