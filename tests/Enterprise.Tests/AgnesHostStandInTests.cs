@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Text;
 using eu.nets.AgnesHost;
@@ -74,6 +75,11 @@ namespace Enterprise.Tests
             string longText = "{\"token\":\"" + new string('x', 70) + "\"}"; // arrives in 20-byte packets
             host.blueaccess.SendData(Encoding.UTF8.GetBytes(longText));
             Assert.Equal(longText, Encoding.UTF8.GetString(NextBlueEvent(BlueEvent.EventType.EV_DATA).data));
+            byte[] frame = new byte[3 + 0x8000]; // written at the dongle's end: 32 KB of data, length high byte 0x80
+            frame[0] = 101;
+            frame[1] = 0x80;
+            File.WriteAllBytes("/tmp/blueaccess-dongle", frame);
+            Assert.Equal(0x8000, NextBlueEvent(BlueEvent.EventType.EV_DATA).data.Length);
             host.blueaccess.SendCancel();
             NextBlueEvent(BlueEvent.EventType.EV_CANCELLED);
             host.blueaccess.SetColor(new BlueAccessLibrary.Color(0, 0, 50), BlueAccessLibrary.ColorEffect.EFFECT_PULSE, 2000);

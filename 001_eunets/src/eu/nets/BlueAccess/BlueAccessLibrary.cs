@@ -169,10 +169,11 @@ namespace eu.nets.BlueAccess  {
 
 		private ProtocolState protocolState;
 		private MemoryStream incomingData;
-		private short incomingDatalen;
+		private ushort incomingDatalen;
 		private byte incomingCommand;
 
 		private System.Timers.Timer protocolTimer;
+		private readonly Object protocolLock = new Object(); // the timer's thread and the serial port's thread share the parser
 		private BlueEventHandler evHandler;
 
 		public class Color {
@@ -187,9 +188,14 @@ namespace eu.nets.BlueAccess  {
 		}
 
 		private void OnProtocolTimer(Object source, ElapsedEventArgs e) {
+			lock (protocolLock) {
+				if (source != protocolTimer) {
+					return; // its message was completed, and the timer stopped, while this call waited
+				}
+				SetProtocolState(ProtocolState.PROTOCOL_STATE_IDLE);
+			}
 			Console.WriteLine("ERROR: Protocol timer expired, message is using too long time, going back to idle");
 			evHandler(new BlueEvent(BlueEvent.EventType.EV_ERROR, "Protocol timeout towards BA dongle"));
-			SetProtocolState(ProtocolState.PROTOCOL_STATE_IDLE);
 		}
 
 		private void StartProtocolTimer() {
@@ -203,42 +209,45 @@ namespace eu.nets.BlueAccess  {
 			if (newState == ProtocolState.PROTOCOL_STATE_IDLE && protocolTimer != null) {
 				protocolTimer.Stop();
 				protocolTimer.Dispose();
+				protocolTimer = null;
 			}
 			protocolState = newState;
 		}
 
 		private void DataReceivedHandler(byte[] data) {
-			int pos = 0;
-			while (pos < data.Length) {
-				byte b = data[pos++];
-				switch (protocolState) {
-				case ProtocolState.PROTOCOL_STATE_IDLE:
-					StartProtocolTimer();
-					incomingData = new MemoryStream();
-					incomingCommand = b;
-					incomingDatalen = 0;
-					SetProtocolState(ProtocolState.PROTOCOL_STATE_READ_LEN_B1);
-					break;
-				case ProtocolState.PROTOCOL_STATE_READ_LEN_B1:
-					incomingDatalen = (short)(b << 8);
-					SetProtocolState(ProtocolState.PROTOCOL_STATE_READ_LEN_B2);
-					break;
-				case ProtocolState.PROTOCOL_STATE_READ_LEN_B2:
-					incomingDatalen += b;
-					if (incomingDatalen == 0) {
-						SetProtocolState(ProtocolState.PROTOCOL_STATE_IDLE);
-						HandleCommand(incomingCommand, null);
-					} else {
-						SetProtocolState(ProtocolState.PROTOCOL_STATE_DATA);
+			lock (protocolLock) {
+				int pos = 0;
+				while (pos < data.Length) {
+					byte b = data[pos++];
+					switch (protocolState) {
+					case ProtocolState.PROTOCOL_STATE_IDLE:
+						StartProtocolTimer();
+						incomingData = new MemoryStream();
+						incomingCommand = b;
+						incomingDatalen = 0;
+						SetProtocolState(ProtocolState.PROTOCOL_STATE_READ_LEN_B1);
+						break;
+					case ProtocolState.PROTOCOL_STATE_READ_LEN_B1:
+						incomingDatalen = (ushort)(b << 8);
+						SetProtocolState(ProtocolState.PROTOCOL_STATE_READ_LEN_B2);
+						break;
+					case ProtocolState.PROTOCOL_STATE_READ_LEN_B2:
+						incomingDatalen += b;
+						if (incomingDatalen == 0) {
+							SetProtocolState(ProtocolState.PROTOCOL_STATE_IDLE);
+							HandleCommand(incomingCommand, null);
+						} else {
+							SetProtocolState(ProtocolState.PROTOCOL_STATE_DATA);
+						}
+						break;
+					case ProtocolState.PROTOCOL_STATE_DATA:
+						incomingData.WriteByte(b);
+						if (incomingDatalen == incomingData.Length) {
+							SetProtocolState(ProtocolState.PROTOCOL_STATE_IDLE);
+							HandleCommand(incomingCommand, incomingData);
+						}
+						break;
 					}
-					break;
-				case ProtocolState.PROTOCOL_STATE_DATA:
-					incomingData.WriteByte(b);
-					if (incomingDatalen == incomingData.Length) {
-						SetProtocolState(ProtocolState.PROTOCOL_STATE_IDLE);
-						HandleCommand(incomingCommand, incomingData);
-					}
-					break;
 				}
 			}
 		}
