@@ -20,9 +20,10 @@ namespace eu.nets.BlueAccess {
 		public Boolean Open(String deviceString, DataReceivedCallback func) {
 
 			try {
+				String portname = deviceString.StartsWith("\\\\.\\") ? deviceString : "\\\\.\\" + deviceString;
 				if (_serialPort != null) {
 					if (_serialPort.IsOpen) {
-						if (0 == String.Compare(deviceString, _serialPort.PortName)) {
+						if (0 == String.Compare(portname, _serialPort.PortName)) {
 							// PortName is already opened
 							return true;
 						} else {
@@ -31,7 +32,6 @@ namespace eu.nets.BlueAccess {
 						}
 					}
 				}
-				String portname = deviceString.StartsWith("\\\\.\\") ? deviceString : "\\\\.\\" + deviceString;
 
 				_serialPort = new SerialPort(portname);
 				_serialPort.BaudRate = 115200;
