@@ -36,6 +36,14 @@ namespace Enterprise.Tests
             return File.ReadAllText("log/BaxiClient.ECR1.log");
         }
 
+        static string OldLog(string dir, string name)
+        {
+            string old = Path.Combine(dir, name);
+            File.WriteAllText(old, "");
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-31));
+            return old;
+        }
+
         static int Pay(BaxiCtrl ctrl, int amount)
         {
             return ctrl.TransferAmount(new TransferAmountArgs { OperID = "1", Type1 = 48, Amount1 = amount });
@@ -46,9 +54,7 @@ namespace Enterprise.Tests
         {
             var ctrl = Subscribe(new BaxiCtrl());
             ctrl.PrinterWidth = 42;
-            string old = Path.Combine("log", "BaxiClient.old.log");
-            File.WriteAllText(old, "");
-            File.SetLastWriteTime(old, DateTime.Now.AddDays(-31));
+            string old = OldLog("log", "BaxiClient.ECR1.old.log");
             Open(ctrl);
 
             Assert.True(agent.Printed("\"EcrID\":\"ECR1\""));
@@ -61,13 +67,19 @@ namespace Enterprise.Tests
             Assert.False(File.Exists(old));
             ctrl.Close();
             Assert.False(ctrl.IsOpen());
+            int seen = Log().Length;
+            ctrl.Dispose();
+            Assert.True(SpinWait.SpinUntil(() => Log().Substring(seen).Contains("Connection: Disconnected"), 5000));
         }
 
         [Fact]
         public void InjectedSettingsOverrideTheFile()
         {
             var ctrl = Subscribe(new BaxiCtrl("127.0.0.1", "6000", "ECR9", "log9", "POS7"));
+            BaxiAgentService.Log.Logger.LogName = "Till"; // the POS's own log name: old logs under it go
+            string old = OldLog("log9", "Till.old.log");
             Open(ctrl);
+            Assert.False(File.Exists(old));
             Assert.True(agent.Printed("\"EcrID\":\"ECR9\",\"ClientID\":\"POS7\""));
             Assert.Equal("POS7", ctrl.ClientID);
             Assert.Contains("Inject Settings", File.ReadAllText("log9/BaxiClient.ECR9.log"));

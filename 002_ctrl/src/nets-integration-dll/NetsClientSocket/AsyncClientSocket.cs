@@ -22,6 +22,7 @@ namespace NetsClientSocket
         private readonly int port;
         private readonly object sync = new object();
         private StreamWriter writer;
+        private Socket connection;
         private bool running;
 
         public AsyncClientSocket(IPAddress address, int port, bool autoReconnect)
@@ -41,6 +42,17 @@ namespace NetsClientSocket
                 running = true;
             }
             new Thread(Run) { IsBackground = true }.Start();
+        }
+
+        // ends the link for good: the reading thread sees it end and does not connect again
+        public void Disconnect()
+        {
+            lock (sync)
+            {
+                AutoReconnect = false;
+                if (ConnectionState == ConnectionStatus.Connected)
+                    connection.Shutdown(SocketShutdown.Both);
+            }
         }
 
         public bool Send(string line)
@@ -75,7 +87,10 @@ namespace NetsClientSocket
                         client.Connect(address, port);
                         wasConnected = true;
                         lock (sync)
+                        {
                             writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false));
+                            connection = client.Client;
+                        }
                         SetState(ConnectionStatus.Connected);
                         var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
                         for (string line; (line = reader.ReadLine()) != null;)

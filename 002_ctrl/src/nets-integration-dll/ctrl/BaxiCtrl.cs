@@ -1016,6 +1016,9 @@ namespace FENSAREX.BAXI
             }
 
             public void Dispose()
-            {}
+            {
+                Close();
+                clientSocket.Disconnect();
+            }
     }
 }

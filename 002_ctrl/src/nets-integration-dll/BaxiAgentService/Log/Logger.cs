@@ -19,7 +19,7 @@ namespace BaxiAgentService.Log
         {
             if (days <= 0 || !Directory.Exists(LogDir))
                 return;
-            foreach (FileInfo file in new DirectoryInfo(LogDir).GetFiles(CLIENTNAME + "*.log"))
+            foreach (FileInfo file in new DirectoryInfo(LogDir).GetFiles(LogName + "*.log"))
             {
                 if (file.LastWriteTime < DateTime.Now.AddDays(-days))
                     file.Delete();
